@@ -361,7 +361,7 @@ namespace SOLNOTEC.Devices
                 if (serial != linkSerial || halted) return;
                 // Any pending timer of this kind is replaced, so only one waits at a time.
                 refreshRetryTimer?.Dispose();
-                refreshRetryTimer = new SOLNOTECTimer(delegate () { try { schedulePushRetry(serial); } catch (Exception e) { onException?.Invoke("frl", e); } }, wait, false, false);
+                refreshRetryTimer = new SOLNOTECTimer(delegate () { try { refreshChecked(serial); } catch (Exception e) { onException?.Invoke("frl", e); } }, wait, false, false);
             }
         }
 
@@ -393,7 +393,7 @@ namespace SOLNOTEC.Devices
             {
                 if (serial != linkSerial || halted) return;
                 pushRetryTimer?.Dispose();
-                pushRetryTimer = new SOLNOTECTimer(delegate () { try { scheduleLinkRetry(serial); } catch (Exception e) { onException?.Invoke("frm", e); } }, wait, false, false);
+                pushRetryTimer = new SOLNOTECTimer(delegate () { try { startPush(serial); } catch (Exception e) { onException?.Invoke("frm", e); } }, wait, false, false);
             }
         }
 
@@ -409,7 +409,7 @@ namespace SOLNOTEC.Devices
             {
                 if (serial != linkSerial || halted) return;
                 linkRetryTimer?.Dispose();
-                linkRetryTimer = new SOLNOTECTimer(delegate () { try { startPush(serial); } catch (Exception e) { onException?.Invoke("frn", e); } }, wait, false, false);
+                linkRetryTimer = new SOLNOTECTimer(delegate () { try { finishLink(serial); } catch (Exception e) { onException?.Invoke("frn", e); } }, wait, false, false);
             }
         }
 
@@ -570,9 +570,9 @@ namespace SOLNOTEC.Devices
                 // Air conditioners, fans and purifiers, and everything else each get their own
                 // device class. A fan or purifier part that has a light also gets a separate
                 // LGThinQLight.
-                if (type == "DEVICE_AIR_CONDITIONER") added.Add(new LGThinQAC(id, type, part, celsius) { api = this });
-                else if (type == "DEVICE_FAN" || type == "DEVICE_AIR_PURIFIER") { added.Add(new LGThinQFan(id, type, part) { api = this }); if (LGThinQLight.has(part)) added.Add(new LGThinQLight(id, type, part) { api = this }); }
-                else added.Add(new LGThinQAppliance(id, type, part, celsius) { api = this });
+                if (type == "DEVICE_AIR_CONDITIONER") added.Add(new LGThinQAC(id, type, part, celsius) { hub = this });
+                else if (type == "DEVICE_FAN" || type == "DEVICE_AIR_PURIFIER") { added.Add(new LGThinQFan(id, type, part) { hub = this }); if (LGThinQLight.has(part)) added.Add(new LGThinQLight(id, type, part) { driver = this }); }
+                else added.Add(new LGThinQAppliance(id, type, part, celsius) { hub = this });
             }
             foreach (SOLNOTECBaseDevice d in added)
             {
@@ -771,7 +771,9 @@ namespace SOLNOTEC.Devices
             if (!isPushing)
             {
                 string id = d.deviceId;
-                System.Threading.ThreadPool.QueueUserWorkItem(delegate (object state) { try { System.Threading.Thread.Sleep(2000); read(id); } catch (Exception e) { onException?.Invoke("control", e); } });
+                int serial;
+                lock (linkLock) { serial = linkSerial; }
+                System.Threading.ThreadPool.QueueUserWorkItem(delegate (object state) { try { System.Threading.Thread.Sleep(2000); if (!isStale(serial)) read(id); } catch (Exception e) { onException?.Invoke("control", e); } });
             }
             // True only when the service answered the command.
             return answer != null;

@@ -100,10 +100,10 @@ namespace SOLNOTEC.Devices
 			master = properties.FirstOrDefault(property => property.baseName == "operation");
 
 			// A null master gives an empty list, so hasStart, hasStop, power and commands all stay
-			// off. Write values whose text is empty are dropped.
+			// off. Write values are taken as their own wire strings, and empty ones are dropped.
 			List<string> commands = (master == null
 				? null
-				: master.writeValues.Select(LGThinQValues.text).Where(command => command.Length > 0).ToList()) ??
+				: master.writeValues.Select(value => value.ToString()).Where(command => command.Length > 0).ToList()) ??
 				new List<string>();
 			hasStart = commands.Contains("START");
 			hasStop = commands.Contains("STOP");
@@ -259,12 +259,12 @@ namespace SOLNOTEC.Devices
 
 		private static string temperatureUnit(LGThinQProperty b)
 		{
-			if (b.temperatureUnit == "celsius")
+			if (b.temperatureUnit == "C")
 			{
 				return "°C";
 			}
 
-			if (b.temperatureUnit == "fahrenheit")
+			if (b.temperatureUnit == "F")
 			{
 				return "°F";
 			}

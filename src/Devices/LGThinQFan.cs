@@ -86,7 +86,7 @@ namespace SOLNOTEC.Devices
 
 			// Speed comes from the hood's range when one is present; otherwise it comes from the
 			// fan's named positions.
-			power = part.properties.FirstOrDefault(property => property.writable && property.writeValues.Any(value => LGThinQValues.text(value) == "POWER_ON"));
+			power = part.properties.FirstOrDefault(property => property.writable && property.writeValues.Any(value => value.ToString() == "POWER_ON"));
 			speedRange = part.find("fan", "airState.windStrength");
 			speedMode = part.find("fan", "wind");
 			speedReply = part.find("fanStatus", "windStrength");
@@ -101,7 +101,7 @@ namespace SOLNOTEC.Devices
                 // The fan's setting is one of its named positions, never a
                 // number.
 				placed = (speedMode.writeValues.Count > 0 ? speedMode.writeValues : speedMode.readValues)
-					.Select(LGThinQValues.text).Where(value => value.Length > 0).ToList();
+					.Select(value => value.ToString()).Where(value => value.Length > 0).ToList();
 				// Level n is position n − 1. For example, three positions give levels 1 to 3.
 				speed.max = Math.Max(1, placed.Count);
 			}
@@ -220,7 +220,7 @@ namespace SOLNOTEC.Devices
 			};
 			// The current fan status is read from the hub's stored state. If it is missing or
 			// null, only the speed is sent.
-			JToken mode = ((speedReply != null) ? LGThinQPart.value(hub?.load(this), speedReply) : null);
+			JToken mode = ((speedReply != null) ? LGThinQPart.value(hub?.deviceState(this), speedReply) : null);
 			if (mode != null && mode.Type != JTokenType.Null)
 			{
 				list.Add(new KeyValuePair<LGThinQProperty, JToken>(speedReply, mode));

@@ -140,7 +140,7 @@ namespace SOLNOTEC.Devices
 
             // The current mode value under the same name is sent back unchanged with the new
             // level, but only when the driver's state holds a non-null one.
-            JToken brightness = brightnessProperty == null ? null : LGThinQPart.value(driver?.state(this), brightnessProperty);
+            JToken brightness = brightnessProperty == null ? null : LGThinQPart.value(driver?.deviceState(this), brightnessProperty);
 
             if (brightness != null && brightness.Type != JTokenType.Null)
             {

@@ -99,6 +99,32 @@ namespace SOLNOTEC.Devices
             }
         }
 
+        /// <summary>
+        /// Seconds one unit of a remaining-time value stands for: timer Remain_Time_Hour 3600,
+        /// _Minute 60, _Second 1; 0 for any other property.
+        /// </summary>
+        public int timer
+        {
+            get
+            {
+                if (resource != "timer") return 0;
+                return name == "Remain_Time_Hour" ? 3600 : name == "Remain_Time_Minute" ? 60 : name == "Remain_Time_Second" ? 1 : 0;
+            }
+        }
+
+        /// <summary>A read-only flag whose name holds "door"; true means the door is open.</summary>
+        public bool door
+        {
+            get { return isBoolean && readable && !writable && name.IndexOf("door", System.StringComparison.OrdinalIgnoreCase) >= 0; }
+        }
+
+        /// <summary>A read-only flag whose name holds "remote"; true means a cycle may be started
+        /// and controlled from afar.</summary>
+        public bool cycle
+        {
+            get { return isBoolean && readable && !writable && name.IndexOf("remote", System.StringComparison.OrdinalIgnoreCase) >= 0; }
+        }
+
         public override string ToString()
         {
             return id + " " + type + " " + (readable ? "R" : string.Empty) + (writable ? "W" : string.Empty);

@@ -1,0 +1,5 @@
+namespace SOLNOTEC.BaseClass {
+    // SOLNOTECButtonDevice is a device shown as a button.
+    public class SOLNOTECButtonDevice : SOLNOTECBaseDevice {
+    }
+}
