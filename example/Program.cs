@@ -11,9 +11,8 @@ namespace Example
             switch (command)
             {
                 case "license": return LicenseExample.Run(args);
-                default:
-                    Console.WriteLine("commands: license <folder>");
-                    return 1;
+                case "sdk": return SdkExample.Run();
+                default: return HostExample.Run();
             }
         }
     }

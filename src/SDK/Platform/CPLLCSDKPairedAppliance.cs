@@ -40,6 +40,33 @@ namespace SOLNOTEC.SDK.Platform
 
         #endregion
 
+        #region Constructor
+
+        /// <summary>
+        /// The category comes from the appliance's type through classify. applied, when given, is
+        /// called at the end of each error-free apply.
+        /// </summary>
+        public CPLLCSDKPairedAppliance(CPLLCSDKPlatform owner, SOLNOTECApplianceDevice device, bool testing = false, Action<CPLLCSDKPairedAppliance> applied = null) : base(owner, device.ID)
+        {
+            Device = device;
+            this.setAppliance(device);
+
+            Base = this;
+            Entity = this;
+
+            _module = DriverSettings.moduleName;
+            isTesting = testing;
+            Settings.isTesting = testing;
+            onApplied = applied;
+
+            classify(device.applianceType, out string ux, out string attName);
+            UxCategory = ux;
+
+            this.setSdkAppliance(new CPLLCSDKDeviceAppliance(Base, this.getAppliance()));
+        }
+
+        #endregion
+
         #region Overrides
 
         public override string ToString()

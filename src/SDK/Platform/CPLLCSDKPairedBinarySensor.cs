@@ -45,6 +45,31 @@ namespace SOLNOTEC.SDK.Platform
 
         #endregion
 
+        #region Constructor
+
+        /// <summary>
+        /// On the pattern of CPLLCSDKPairedButton's; each display title gets its live key and an empty text.
+        /// </summary>
+        public CPLLCSDKPairedBinarySensor(CPLLCSDKPlatform owner, SOLNOTECRelayDevice device, bool testing = false, params string[] titles) : base(owner, device.ID)
+        {
+            Device = device;
+            setRelay(device);
+
+            Base = this;
+            Entity = this;
+
+            _module = DriverSettings.moduleName;
+            isTesting = testing;
+            Settings.isTesting = testing;
+            UxCategory = DeviceUxCategory.Sensor;
+
+            displays = titles.Select((x) => new[] { "display:" + x, x, string.Empty }).ToList();
+
+            setSdkRelay(new CPLLCSDKDeviceRelay(Base, device));
+        }
+
+        #endregion
+
         #region Overrides
 
         public override string ToString()
