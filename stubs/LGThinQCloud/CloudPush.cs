@@ -10,7 +10,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Security;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
@@ -78,10 +77,7 @@ namespace LGThinQCloud
                 using (X509Certificate2 joined = signed.CopyWithPrivateKey(key))
                     brokerCertificate = X509CertificateLoader.LoadPkcs12(joined.Export(X509ContentType.Pkcs12), null);
             }
-            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
-            free.Start();
-            brokerPort = ((IPEndPoint)free.LocalEndpoint).Port;
-            free.Stop();
+            brokerPort = freePort();
             StartBroker();
         }
 

@@ -87,14 +87,20 @@ namespace LGThinQCloud
             return appliances.FirstOrDefault(a => (string)a["deviceId"] == id);
         }
 
-        public void Start()
+        /// <summary>A port on 127.0.0.1 that nothing listens on now.</summary>
+        static int freePort()
         {
-            startPush();
             TcpListener free = new TcpListener(IPAddress.Loopback, 0);
             free.Start();
             int port = ((IPEndPoint)free.LocalEndpoint).Port;
             free.Stop();
-            Url = "http://127.0.0.1:" + port;
+            return port;
+        }
+
+        public void Start()
+        {
+            startPush();
+            Url = "http://127.0.0.1:" + freePort();
             listener = new HttpListener();
             listener.Prefixes.Add(Url + "/");
             listener.Start();
