@@ -7,5 +7,10 @@ namespace SOLNOTEC.BaseClass {
         public string name;
         public List<string> choices = new List<string>();
         public string value;
+
+        // "Spin Speed Medium": the name and the current choice.
+        public override string ToString() {
+            return name + " " + value;
+        }
     }
 }
