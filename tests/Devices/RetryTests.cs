@@ -1,4 +1,5 @@
 using System.Threading;
+using Newtonsoft.Json.Linq;
 using SOLNOTEC.BaseClass;
 using Xunit;
 
@@ -20,6 +21,24 @@ namespace Tests.Devices
             Assert.False(ended.Wait(55000));
             Assert.True(ended.Wait(15000));
             Assert.Equal((true, SOLNOTECApplianceStatus.online, true), (washer.isAvailable, washer.status, h.hub.isLinked));
+        }
+
+        [Fact]
+        public void AnApplianceThatDidNotAnswerIsReadAgainAfterAMinute()
+        {
+            using Hub h = new Hub(link: false);
+            bool read() { lock (h.hub.Devices) return h.hub.Devices.ContainsKey("washer-2"); }
+            JObject washer = h.cloud.Appliance("washer-1");
+            washer["deviceId"] = "washer-2";
+            JObject silent = (JObject)washer.DeepClone();
+            silent.Remove("profile");
+            h.cloud.Add(silent);
+            Assert.True(h.hub.Link(h.cloud.Token, "US"));
+            Assert.False(read());
+            h.cloud.Drop("washer-2");
+            h.cloud.Add(washer);
+            for (int i = 0; i < 150 && !read(); i++) Thread.Sleep(500);
+            Assert.True(read());
         }
     }
 }
