@@ -253,7 +253,7 @@ namespace SOLNOTEC.SDK.LGThinQ.Platform
 
                             // isLinked is set before the background link starts, so a repeat apply
                             // with the same key is skipped. linkPlatform clears it again if the
-                            // cloud refuses.
+                            // cloud refuses or the link throws.
                             linkInBackground(key, () => linkPlatform(name, code, celsius));
                         }
                         else isLinked = false;
@@ -327,6 +327,9 @@ namespace SOLNOTEC.SDK.LGThinQ.Platform
             catch (Exception ex)
             {
                 onException(nameof(linkPlatform), ex);
+
+                // As after a refusal, the next apply retries even when the key is unchanged.
+                isLinked = false;
             }
         }
 
