@@ -27,18 +27,18 @@ namespace Tests.Devices
         public void AnApplianceThatDidNotAnswerIsReadAgainAfterAMinute()
         {
             using Hub h = new Hub(link: false);
-            bool read() { lock (h.hub.Devices) return h.hub.Devices.ContainsKey("washer-2"); }
             JObject washer = h.cloud.Appliance("washer-1");
             washer["deviceId"] = "washer-2";
             JObject silent = (JObject)washer.DeepClone();
             silent.Remove("profile");
             h.cloud.Add(silent);
             Assert.True(h.hub.Link(h.cloud.Token, "US"));
-            Assert.False(read());
+            Assert.False(h.hub.Devices.ContainsKey("washer-2"));
+            using ManualResetEventSlim added = new ManualResetEventSlim();
+            h.hub.onAdd = d => { if (d.ID == "washer-2") added.Set(); };
             h.cloud.Drop("washer-2");
             h.cloud.Add(washer);
-            for (int i = 0; i < 150 && !read(); i++) Thread.Sleep(500);
-            Assert.True(read());
+            Assert.True(added.Wait(75000));
         }
     }
 }
