@@ -127,7 +127,7 @@ namespace SOLNOTEC.Devices
 			// its name in any case.
 			hasCycle = properties.Any(isCycle);
 
-			foreach (LGThinQProperty property in properties.Where(condition))
+			foreach (LGThinQProperty property in properties.Where(getsControl))
 			{
 				string label = caption(property);
 
@@ -187,20 +187,20 @@ namespace SOLNOTEC.Devices
 		/// For the "devices" type, every property except master counts as wrapped. Otherwise only
 		/// "control" properties whose name does not end in "_Wrapper" count. Each check is logged.
 		/// </summary>
-		private bool isWrapped(LGThinQProperty b)
+		private bool isWrapped(LGThinQProperty property)
 		{
-			onConsole?.Invoke("Wrapper check for " + b.id);
-			if (object.ReferenceEquals(b, master))
+			onConsole?.Invoke("Wrapper check for " + property.id);
+			if (object.ReferenceEquals(property, master))
 			{
 				return false;
 			}
 
-			return deviceType == "devices" || (b.resource == "control" && !b.name.EndsWith("_Wrapper"));
+			return deviceType == "devices" || (property.resource == "control" && !property.name.EndsWith("_Wrapper"));
 		}
 
-		private static bool isCycle(LGThinQProperty b)
+		private static bool isCycle(LGThinQProperty property)
 		{
-			return b.readable && !b.writable && b.name.IndexOf("Rinse", StringComparison.OrdinalIgnoreCase) >= 0;
+			return property.readable && !property.writable && property.name.IndexOf("Rinse", StringComparison.OrdinalIgnoreCase) >= 0;
 		}
 
 		/// <summary>
@@ -208,31 +208,31 @@ namespace SOLNOTEC.Devices
 		/// and information entries feed the timer, course entries are excluded, and read-only rinse
 		/// properties appear as cycle.
 		/// </summary>
-		private static bool isHidden(LGThinQProperty b)
+		private static bool isHidden(LGThinQProperty property)
 		{
-			if (b.resource == "operation" && b.name == "operationMode")
+			if (property.resource == "operation" && property.name == "operationMode")
 			{
 				return true;
 			}
-			if (b.resource == "timer" && b.name.StartsWith("information."))
+			if (property.resource == "timer" && property.name.StartsWith("information."))
 			{
 				return true;
 			}
-			if (b.name == "Remain_Time_Hour" || b.name == "Initial_Time_Hour")
+			if (property.name == "Remain_Time_Hour" || property.name == "Initial_Time_Hour")
 			{
 				return true;
 			}
-			if (b.resource == "course" || b.name == "Course_Name" || b.name == "standard")
+			if (property.resource == "course" || property.name == "Course_Name" || property.name == "standard")
 			{
 				return true;
 			}
-			return isCycle(b);
+			return isCycle(property);
 		}
 
 		// Writable properties that get a setting or mode control.
-		private bool condition(LGThinQProperty b)
+		private bool getsControl(LGThinQProperty property)
 		{
-			return b.writable && !object.ReferenceEquals(b, master) && !isHidden(b) && !isWrapped(b);
+			return property.writable && !object.ReferenceEquals(property, master) && !isHidden(property) && !isWrapped(property);
 		}
 
 		/// <summary>
@@ -240,31 +240,31 @@ namespace SOLNOTEC.Devices
 		/// value's words prefixed, and the resource's words are prefixed whenever part.properties
 		/// holds a property of that resource, giving "Resource &gt; Name".
 		/// </summary>
-		private string caption(LGThinQProperty b)
+		private string caption(LGThinQProperty property)
 		{
-			string text = LGThinQValues.words(b.baseName);
-			if (b.selectorKey == "Course_Name")
+			string text = LGThinQValues.words(property.baseName);
+			if (property.selectorKey == "Course_Name")
 			{
-				text = LGThinQValues.words(b.selectorValue) + " > " + text;
+				text = LGThinQValues.words(property.selectorValue) + " > " + text;
 			}
 
 			IEnumerable<LGThinQProperty> properties = part.properties;
-			if (properties.Count(property => property.resource == b.resource) > 0)
+			if (properties.Count(other => other.resource == property.resource) > 0)
 			{
-				text = LGThinQValues.words(b.resource) + " > " + text;
+				text = LGThinQValues.words(property.resource) + " > " + text;
 			}
 
 			return text;
 		}
 
-		private static string temperatureUnit(LGThinQProperty b)
+		private static string temperatureUnit(LGThinQProperty property)
 		{
-			if (b.temperatureUnit == "C")
+			if (property.temperatureUnit == "C")
 			{
 				return "°C";
 			}
 
-			if (b.temperatureUnit == "F")
+			if (property.temperatureUnit == "F")
 			{
 				return "°F";
 			}
@@ -436,10 +436,9 @@ namespace SOLNOTEC.Devices
 
 		public override void setSetting(string id, bool on)
 		{
-			string settingsContext = id;
-			onConsole?.Invoke(string.Format("Set '{0}' for '{1}' -> {2}.", Name, settingsContext, on));
+			onConsole?.Invoke(string.Format("Set '{0}' for '{1}' -> {2}.", Name, id, on));
 			// The power switch is not a property; it writes through the operation one.
-			if (settingsContext == "power")
+			if (id == "power")
 			{
 				if (master != null)
 				{
@@ -448,7 +447,7 @@ namespace SOLNOTEC.Devices
 				return;
 			}
 
-			if (!byId.TryGetValue(settingsContext ?? string.Empty, out LGThinQProperty property))
+			if (!byId.TryGetValue(id ?? string.Empty, out LGThinQProperty property))
 			{
 				return;
 			}
@@ -459,10 +458,10 @@ namespace SOLNOTEC.Devices
 			{
 				return;
 			}
-			SOLNOTECApplianceSetting solnoTecApplianceSetting = settings.FirstOrDefault(setting => setting.id == settingsContext);
-			if (solnoTecApplianceSetting != null)
+			SOLNOTECApplianceSetting setting = settings.FirstOrDefault(setting => setting.id == id);
+			if (setting != null)
 			{
-				solnoTecApplianceSetting.isOn = on;
+				setting.isOn = on;
 			}
 
 			hub?.control(this, part.payload(property, on));
@@ -483,11 +482,10 @@ namespace SOLNOTEC.Devices
 
 		public override void setMode(string id, string choice)
 		{
-			string modeCapabilityId = id;
-			onConsole?.Invoke("Request for '" + Name + "': mode " + modeCapabilityId + " > " + choice);
+			onConsole?.Invoke("Request for '" + Name + "': mode " + id + " > " + choice);
 			// The id must map to a property with a choice list, and the choice must match a label
 			// exactly. Any miss drops the request.
-			if (!byId.TryGetValue(modeCapabilityId ?? string.Empty, out LGThinQProperty property) ||
+			if (!byId.TryGetValue(id ?? string.Empty, out LGThinQProperty property) ||
 				!choicesById.TryGetValue(property.id, out Dictionary<string, JToken> choices) ||
 				!choices.TryGetValue(choice ?? string.Empty, out JToken value))
 			{
@@ -498,36 +496,35 @@ namespace SOLNOTEC.Devices
 
 		// Clamps a number to the property's range and step; whole steps stay
 		// whole numbers.
-		internal static JToken quantize(LGThinQProperty b, double d)
+		internal static JToken quantize(LGThinQProperty property, double value)
 		{
 			// The value is clamped to min and max first, then snapped to min plus a whole number
 			// of steps. A missing step is 1, a missing min is 0, and a step of 0 or less skips
 			// snapping. For example, min 16, step 0.5 and 23.3 give 16 + round(14.6) × 0.5 = 23.5,
 			// returned as a double. Step 1 and 23.6 give 24, returned as a long.
-			double num = d;
-			if (b.min.HasValue)
+			if (property.min.HasValue)
 			{
-				num = Math.Max(b.min.Value, num);
+				value = Math.Max(property.min.Value, value);
 			}
 
-			if (b.max.HasValue)
+			if (property.max.HasValue)
 			{
-				num = Math.Min(b.max.Value, num);
+				value = Math.Min(property.max.Value, value);
 			}
 
-			double num2 = b.step ?? 1;
-			if (num2 > 0)
+			double step = property.step ?? 1;
+			if (step > 0)
 			{
-				double num3 = b.min ?? 0;
-				num = num3 + Math.Round((num - num3) / num2) * num2;
+				double min = property.min ?? 0;
+				value = min + Math.Round((value - min) / step) * step;
 			}
 
-			if (Math.Abs(num2 - Math.Round(num2)) < 1E-09)
+			if (Math.Abs(step - Math.Round(step)) < 1E-09)
 			{
-				return (long)Math.Round(num);
+				return (long)Math.Round(value);
 			}
 
-			return Math.Round(num, 2);
+			return Math.Round(value, 2);
 		}
 
 		public override string ToString()
