@@ -187,26 +187,26 @@ namespace SOLNOTEC.Devices
 
 			// The request is capped at the top speed, so asking for 5 on a three-position fan
 			// sends 3. Local state changes before any write is sent.
-			long num = Math.Min(value, (long)speed.max);
+			long level = Math.Min(value, (long)speed.max);
 			// This records whether the fan was already on, so POWER_ON is sent only when it was
 			// off.
-			bool flag = isOn;
-			last = num;
+			bool wasOn = isOn;
+			last = level;
 			isOn = true;
-			speed.value = num;
+			speed.value = level;
 			if (speedRange != null)
 			{
-				hub?.control(this, environment(num));
+				hub?.control(this, environment(level));
 				return;
 			}
-			if (!flag && power != null)
+			if (!wasOn && power != null)
 			{
 				hub?.control(this, part.payload(power, "POWER_ON"));
 			}
-			// Positions are 1-based, so level num writes placed[num − 1].
-			if (speedMode != null && num <= placed.Count)
+			// Positions are 1-based, so level n writes placed[n − 1].
+			if (speedMode != null && level <= placed.Count)
 			{
-				hub?.control(this, part.payload(speedMode, placed[(int)num - 1]));
+				hub?.control(this, part.payload(speedMode, placed[(int)level - 1]));
 			}
 		}
 

@@ -65,7 +65,7 @@ namespace SOLNOTEC.Devices
             return part.find("operation", "airState.lightingState.displayControl") != null;
         }
 
-        public List<string> derive(JToken s, bool online)
+        public List<string> derive(JToken state, bool online)
         {
             onConsole?.Invoke(string.Format("LGThinQLight 'Name': {0} derive() online: {1}", Name, online));
 
@@ -80,7 +80,7 @@ namespace SOLNOTEC.Devices
 
             // A missing or non-numeric value reads as 0, which shows the light as off. For levels
             // 4, a reported 2 gives I = 0.5.
-            long level = (long)LGThinQValues.number(LGThinQPart.value(s, powerProperty)).GetValueOrDefault();
+            long level = (long)LGThinQValues.number(LGThinQPart.value(state, powerProperty)).GetValueOrDefault();
 
             isOn = level > 0;
 
