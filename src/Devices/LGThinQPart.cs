@@ -44,45 +44,45 @@ namespace SOLNOTEC.Devices
             {
                 // Each wrapper key present in the profile gives its own part, so a heater profile
                 // can yield zero, one or two parts.
-                foreach (string w in new[] { "waterHeaterJobMode", "waterHeaterOperationMode" })
+                foreach (string key in new[] { "waterHeaterJobMode", "waterHeaterOperationMode" })
                 {
-                    JObject b = profile[w] as JObject;
+                    JObject wrapped = profile[key] as JObject;
 
-                    if (b != null)
+                    if (wrapped != null)
                     {
-                        LGThinQPart part = new LGThinQPart { wrapper = w };
-                        JObject map = b["mapInfo"] as JObject;
+                        LGThinQPart part = new LGThinQPart { wrapper = key };
+                        JObject map = wrapped["mapInfo"] as JObject;
 
                         if (map == null)
                         {
-                            JArray maps = b["mapInfo"] as JArray;
+                            JArray maps = wrapped["mapInfo"] as JArray;
                             // mapInfo may be an object or an array. For an array, only its first
                             // object is read.
                             map = maps?.OfType<JObject>().FirstOrDefault();
                         }
 
                         part.read(map);
-                        part.read(b, profile);
+                        part.read(wrapped, profile);
                         results.Add(part);
                     }
                 }
             }
             else
             {
-                JArray v = profile["mapInfo"] as JArray;
+                JArray entries = profile["mapInfo"] as JArray;
 
-                if (v != null)
+                if (entries != null)
                 {
-                    foreach (JObject a in v.OfType<JObject>())
+                    foreach (JObject entry in entries.OfType<JObject>())
                     {
                         // Entries without a non-empty sub-mode are skipped, so an array with none
                         // of them yields no parts.
-                        string l = (string)a["deviceInfo"]?["airState.subMode"];
+                        string subMode = (string)entry["deviceInfo"]?["airState.subMode"];
 
-                        if (!string.IsNullOrEmpty(l))
+                        if (!string.IsNullOrEmpty(subMode))
                         {
-                            LGThinQPart part = new LGThinQPart { location = l };
-                            part.read(a);
+                            LGThinQPart part = new LGThinQPart { location = subMode };
+                            part.read(entry);
                             part.read(profile, null);
                             results.Add(part);
                         }
@@ -106,29 +106,29 @@ namespace SOLNOTEC.Devices
         {
             // Values from the map take precedence. The profile is used only when the map has no
             // such token at all; a non-array token leaves the list empty.
-            JToken p = map?["monitoring"]?["basicCtrl"];
+            JToken basicCtrl = map?["monitoring"]?["basicCtrl"];
 
-            if (p == null)
+            if (basicCtrl == null)
             {
-                p = profile?["monitoring"]?["basicCtrl"];
+                basicCtrl = profile?["monitoring"]?["basicCtrl"];
             }
 
-            if (p is JArray j)
+            if (basicCtrl is JArray basicList)
             {
                 // Non-null names are kept once each, in their first order.
-                notifications = j.Select(o => o?.Value<string>()).Where(r => r != null).Distinct().ToList();
+                notifications = basicList.Select(o => o?.Value<string>()).Where(r => r != null).Distinct().ToList();
             }
 
-            JToken q = map?["billingError"];
+            JToken billingError = map?["billingError"];
 
-            if (q == null)
+            if (billingError == null)
             {
-                q = profile?["billingError"];
+                billingError = profile?["billingError"];
             }
 
-            if (q is JArray e)
+            if (billingError is JArray errorList)
             {
-                errors = e.Select(o => o?.Value<string>()).Where(r => r != null).Distinct().ToList();
+                errors = errorList.Select(o => o?.Value<string>()).Where(r => r != null).Distinct().ToList();
             }
         }
 
@@ -155,25 +155,25 @@ namespace SOLNOTEC.Devices
                         read(p.Name, r.Name, r.Value, null, null);
                     }
                 }
-                else if (p.Value is JArray a)
+                else if (p.Value is JArray entries)
                 {
-                    foreach (JObject m in a.OfType<JObject>())
+                    foreach (JObject entry in entries.OfType<JObject>())
                     {
                         // The sub-mode key is preferred over temperatureUnit as the selector. For
                         // example, an array entry with temperatureUnit "C" tags each of its other
                         // members with selectorKey temperatureUnit and selectorValue "C", so one
                         // name can appear once per unit.
-                        string k = (m["airState.subMode"] != null) ? "airState.subMode" :
-                            (m["temperatureUnit"] != null) ? "temperatureUnit" :
+                        string selectorKey = (entry["airState.subMode"] != null) ? "airState.subMode" :
+                            (entry["temperatureUnit"] != null) ? "temperatureUnit" :
                             null;
 
-                        string valueKey = (k == null) ? null : (string)m[k];
+                        string selectorValue = (selectorKey == null) ? null : (string)entry[selectorKey];
 
-                        foreach (JProperty r in m.Properties())
+                        foreach (JProperty r in entry.Properties())
                         {
-                            if (r.Name != k)
+                            if (r.Name != selectorKey)
                             {
-                                read(p.Name, r.Name, r.Value, k, valueKey);
+                                read(p.Name, r.Name, r.Value, selectorKey, selectorValue);
                             }
                         }
                     }
@@ -311,12 +311,12 @@ namespace SOLNOTEC.Devices
 
             if (p.selectorKey != null)
             {
-                JArray sa = resourceState as JArray;
+                JArray entries = resourceState as JArray;
                 // For an array, the first object whose selector matches is used. A single object
                 // is used only if its own selector matches.
-                selector = sa?.OfType<JObject>().FirstOrDefault(x => (string)x[p.selectorKey] == p.selectorValue);
+                selector = entries?.OfType<JObject>().FirstOrDefault(x => (string)x[p.selectorKey] == p.selectorValue);
 
-                if (selector == null && sa == null && (string)resourceState[p.selectorKey] == p.selectorValue)
+                if (selector == null && entries == null && (string)resourceState[p.selectorKey] == p.selectorValue)
                 {
                     selector = resourceState;
                 }
