@@ -570,7 +570,7 @@ namespace SOLNOTEC.Devices
                 // Air conditioners, fans and purifiers, and everything else each get their own
                 // device class. A fan or purifier part that has a light also gets a separate
                 // LGThinQLight.
-                if (type == "DEVICE_AIR_CONDITIONER") added.Add(new LGThinQAC(id, type, part, celsius) { hub = this });
+                if (type == LGThinQValues.cAirConditioner) added.Add(new LGThinQAC(id, type, part, celsius) { hub = this });
                 else if (type == "DEVICE_FAN" || type == "DEVICE_AIR_PURIFIER") { added.Add(new LGThinQFan(id, type, part) { hub = this }); if (LGThinQLight.has(part)) added.Add(new LGThinQLight(id, type, part) { driver = this }); }
                 else added.Add(new LGThinQAppliance(id, type, part, celsius) { hub = this });
             }
@@ -1193,7 +1193,7 @@ namespace SOLNOTEC.Devices
                 List<JToken> items = update is JArray ? ((JArray)update).ToList() : new List<JToken> { update };
                 // If any entry is not an object, an array update replaces the kept array, and
                 // anything else leaves it as it is.
-                if (items.Any(v => !(v is JObject))) return update is JArray ? (JToken)update.DeepClone() : kept;
+                if (items.Any(v => !(v is JObject))) return update is JArray ? update.DeepClone() : kept;
                 foreach (JToken item in items)
                 {
                     // Entries match by entryId. With kept [{"attribute":"a","v":1}], the update
