@@ -89,8 +89,8 @@ namespace SOLNOTEC.SDK.Platform
 
             switch (classification)
             {
-                case "airconditioner": ux = "hvac"; attName = "Anti-Bacterial"; break;
-                case "robottower": ux = SDK.Definitions.DeviceCategories.Unknown; attName = SDK.Definitions.DeviceCategories.Unknown; break;
+                case "airconditioner": ux = DeviceUxCategory.Hvac; attName = "Anti-Bacterial"; break;
+                case "robottower": ux = DeviceCategories.Unknown; attName = DeviceCategories.Unknown; break;
                 case "airpurifier": ux = DeviceCategories.Unknown; attName = DeviceCategories.Unknown; break;
                 case "diswasher": ux = DeviceCategories.Unknown; attName = DeviceCategories.Unknown; break;
                 case "dishwasher": ux = DeviceCategories.Unknown; attName = DeviceCategories.Unknown; break;

@@ -48,7 +48,7 @@ namespace SOLNOTEC.SDK.Platform
         #region Constructor
 
         /// <summary>
-        /// On the pattern of CPLLCSDKPairedButton's; each display title gets its live key and an empty text.
+        /// Each display title gets its live key and an empty text.
         /// </summary>
         public CPLLCSDKPairedBinarySensor(CPLLCSDKPlatform owner, SOLNOTECRelayDevice device, bool testing = false, params string[] titles) : base(owner, device.ID)
         {

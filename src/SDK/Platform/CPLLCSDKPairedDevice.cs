@@ -1,6 +1,6 @@
 /*
- * The pairing the platform's air conditioners, fans and lights share, on the pattern of
- * CPLLCSDKPairedAppliance: Link links the wrapper, an error-free apply builds its actions and
+ * The pairing the platform's air conditioners, fans and lights share, as CPLLCSDKPairedAppliance
+ * is for appliances: Link links the wrapper, an error-free apply builds its actions and
  * shows its values, and Update, onInitialize and onUpdate refresh it. Each pairing sets its
  * category and its wrapper.
  */

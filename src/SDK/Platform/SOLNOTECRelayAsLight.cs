@@ -3,21 +3,21 @@
  * settings from the relay, and commands are passed on to the relay. State flows back only through
  * sync, which must be called again whenever the relay changes.
  */
-using D = SOLNOTEC.BaseClass;
+using SOLNOTEC.BaseClass;
 
 namespace SOLNOTEC.SDK.Platform
 {
-    public class SOLNOTECRelayAsLight : D.SOLNOTECLightDevice
+    public class SOLNOTECRelayAsLight : SOLNOTECLightDevice
     {
         #region Fields
 
-        private D.SOLNOTECRelayDevice relayDevice;
+        private SOLNOTECRelayDevice relayDevice;
 
         #endregion
 
         #region Constructor
 
-        public SOLNOTECRelayAsLight(D.SOLNOTECRelayDevice relay)
+        public SOLNOTECRelayAsLight(SOLNOTECRelayDevice relay)
         {
             // The relay must not be null. onConsole is copied before sync, so sync logs through
             // the relay's console.
@@ -48,9 +48,9 @@ namespace SOLNOTEC.SDK.Platform
 
         #region Properties
 
-        public D.SOLNOTECRelayDevice Relay { get { return relayDevice; } }
+        public SOLNOTECRelayDevice Relay { get { return relayDevice; } }
 
-        private void setRelay(D.SOLNOTECRelayDevice value) { relayDevice = value; }
+        private void setRelay(SOLNOTECRelayDevice value) { relayDevice = value; }
 
         #endregion
 

@@ -160,10 +160,10 @@ namespace SOLNOTEC.SDK.LGThinQ.Platform
 
             // The host addresses keep the client's defaults unless the executing assembly supplies
             // these parameters.
-            FillIns solnotec = new FillIns(System.Reflection.Assembly.GetExecutingAssembly(), DriverSettings.moduleName);
+            FillIns fillIns = new FillIns(System.Reflection.Assembly.GetExecutingAssembly(), DriverSettings.moduleName);
 
-            client.host = solnotec.getParameter(Constants.property_host, client.host);
-            client.mqttHost = solnotec.getParameter(Constants.property_mqttHost, client.mqttHost);
+            client.host = fillIns.getParameter(Constants.property_host, client.host);
+            client.mqttHost = fillIns.getParameter(Constants.property_mqttHost, client.mqttHost);
 
             // The client reports all events through these delegates, so they are set here in the
             // constructor, before ApplyConfigurationItems can start a link.
@@ -374,11 +374,11 @@ namespace SOLNOTEC.SDK.LGThinQ.Platform
             {
                 case LGThinQAppliance appliance:
 
-                    CPLLCSDKPairedAppliance pa = new CPLLCSDKPairedAppliance(this, appliance, isTestMode(), null);
+                    CPLLCSDKPairedAppliance paired = new CPLLCSDKPairedAppliance(this, appliance, isTestMode(), null);
 
-                    lock (appliances) appliances[appliance.ID] = pa;
+                    lock (appliances) appliances[appliance.ID] = paired;
 
-                    return pa;
+                    return paired;
 
                 case LGThinQAC ac: return new CPLLCSDKPairedHVAC(this, ac, isTestMode());
 
